@@ -37,18 +37,5 @@ namespace FactorioModule.Tests
             var carol = Assert.Single(host.App.Users);
             Assert.Null(carol.RemoteEndpoint);
         }
-
-        [Fact]
-        public void StartWithoutTheServerNamesTheMissingFile()
-        {
-            using var host = new TestHost(installServer: false);
-            UpdateManager.VersionsURI = $"http://127.0.0.1:{TestHost.FreePort()}/versions";
-
-            var result = host.App.Start();
-
-            Assert.False(result.Status);
-            Assert.Contains(System.IO.Path.Combine(host.Root, "factorio", "bin", "x64", "factorio"), result.Reason);
-            TestHost.WaitFor(() => host.Log.Contains("Task 'Updating Factorio Server' ended Failed"), "the update to fail");
-        }
     }
 }

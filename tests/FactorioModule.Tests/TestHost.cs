@@ -28,11 +28,7 @@ namespace FactorioModule.Tests
         {
             if (installServer)
             {
-                var bin = Directory.CreateDirectory(Path.Combine(Root, "factorio", "bin", "x64")).FullName;
-                foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "factorio*"))
-                {
-                    File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-                }
+                InstallServer(Path.Combine(Root, "factorio"));
             }
 
             var log = new StringWriterLogger(output);
@@ -51,6 +47,16 @@ namespace FactorioModule.Tests
                     Entries.Add(e.Data);
                 }
             };
+        }
+
+        /// <summary>Copies the stand-in server, built beside the tests, into serverPath/bin/x64.</summary>
+        public static void InstallServer(string serverPath)
+        {
+            var bin = Directory.CreateDirectory(Path.Combine(serverPath, "bin", "x64")).FullName;
+            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "factorio*"))
+            {
+                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+            }
         }
 
         public string Log
