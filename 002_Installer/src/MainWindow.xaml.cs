@@ -133,6 +133,14 @@ namespace Installer
             vm.RefreshCreateState();
         }
 
+        private void CreateButton_Click(object sender, RoutedEventArgs e)
+        {
+            InstanceListVM vm = (InstanceListVM)DataContext;
+            vm.CreateInstance();
+            AdminPassword.Clear();
+            ConfirmAdminPassword.Clear();
+        }
+
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             Process.Start(new ProcessStartInfo { FileName = "https://downloads.example/AMP/Mainline/AMPSetup.msi", UseShellExecute = true });
@@ -203,7 +211,7 @@ namespace Installer
 
                 try
                 {
-                    File.WriteAllTextAsync("LastAMPException.txt", sw.ToString()).UnwrapTask();
+                    File.WriteAllTextAsync("LastAMPGUIException.txt", sw.ToString()).UnwrapTask();
                 }
                 catch { }
 
