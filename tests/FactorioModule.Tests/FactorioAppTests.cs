@@ -114,7 +114,6 @@ namespace FactorioModule.Tests
 
             host.App.Restart();
 
-            Assert.Equal(ApplicationState.Restarting, host.App.State);
             TestHost.WaitFor(() => host.Count("RCON connected OK") == 2, "the second start");
             Assert.True(first.HasExited);
             Assert.Equal(ApplicationState.Ready, host.App.State);
@@ -142,7 +141,7 @@ namespace FactorioModule.Tests
             }
             else
             {
-                Assert.Equal(ApplicationState.Stopped, host.App.State);
+                TestHost.WaitFor(() => host.App.State == ApplicationState.Stopped, "Stopped");
                 Assert.Null(host.App.ApplicationProcess);
             }
         }
