@@ -89,8 +89,6 @@ namespace FactorioModule.Tests
         public void StopQuitsTheServerAndEndsStopped()
         {
             using var host = new TestHost();
-            var unexpected = 0;
-            host.App.UnexpectedStop += (s, e) => unexpected++;
             host.StartAndConnect();
             var process = host.App.ApplicationProcess;
 
@@ -99,7 +97,7 @@ namespace FactorioModule.Tests
             TestHost.WaitFor(() => host.App.State == ApplicationState.Stopped, "Stopped");
             Assert.True(process.WaitForExit(5000));
             Assert.Null(host.App.ApplicationProcess);
-            Assert.Equal(0, unexpected);
+            Assert.Equal(0, host.UnexpectedStops);
             host.App.SendConsole("ignored while stopped");
         }
 
@@ -107,8 +105,6 @@ namespace FactorioModule.Tests
         public void RestartStartsTheServerAgain()
         {
             using var host = new TestHost();
-            var unexpected = 0;
-            host.App.UnexpectedStop += (s, e) => unexpected++;
             host.StartAndConnect();
             var first = host.App.ApplicationProcess;
 
@@ -117,7 +113,7 @@ namespace FactorioModule.Tests
             TestHost.WaitFor(() => host.Count("RCON connected OK") == 2, "the second start");
             Assert.True(first.HasExited);
             Assert.Equal(ApplicationState.Ready, host.App.State);
-            Assert.Equal(0, unexpected);
+            Assert.Equal(0, host.UnexpectedStops);
         }
 
         [Theory]
@@ -127,13 +123,11 @@ namespace FactorioModule.Tests
         {
             using var host = new TestHost();
             host.Module.config.Startup.RestartOnFailure = restartOnFailure;
-            var unexpected = 0;
-            host.App.UnexpectedStop += (s, e) => unexpected++;
             host.StartAndConnect();
 
             host.App.Kill();
 
-            TestHost.WaitFor(() => unexpected == 1, "UnexpectedStop");
+            TestHost.WaitFor(() => host.UnexpectedStops == 1, "UnexpectedStop");
             if (restartOnFailure)
             {
                 TestHost.WaitFor(() => host.Count("RCON connected OK") == 2, "the restart");

@@ -21,6 +21,7 @@ namespace FactorioModule.Tests
         public readonly ModuleMain Module;
         public readonly FactorioApp App;
         public readonly List<ConsoleEntry> Entries = new List<ConsoleEntry>();
+        public int UnexpectedStops;
         private readonly StringWriter output = new StringWriter();
         private readonly string workingDirectory = Environment.CurrentDirectory;
 
@@ -40,6 +41,7 @@ namespace FactorioModule.Tests
             Module.Init(out var app, out _);
             Module.PostInit();
             App = (FactorioApp)app;
+            App.UnexpectedStop += (s, e) => Interlocked.Increment(ref UnexpectedStops);
             App.ConsoleEntryAdded += (s, e) =>
             {
                 lock (Entries)
