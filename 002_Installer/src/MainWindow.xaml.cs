@@ -26,6 +26,7 @@ namespace Installer
         private readonly string LogPath;
         private readonly BasicLocalFileLogger? Log;
         private readonly ModuleShared.IPlatformInfo Detection;
+        private readonly InstanceListVM? InstanceList;
         private bool _disposed;
 
         private readonly string[] DisplayFields = { "InstanceName", "FriendlyName", "Module", "IP", "Port", "Daemon", "Running", "AMPVersion" };
@@ -61,7 +62,7 @@ namespace Installer
 
             InstanceListVM instance_list = new InstanceListVM(Log, Log, Detection);
 
-            this.DataContext = instance_list;
+            this.DataContext = InstanceList = instance_list;
 
         }
 
@@ -203,7 +204,7 @@ namespace Installer
                     IsReportable = false;
                 }
 
-                if(((InstanceListVM)this.DataContext).UpdateAvailableVisible == Visibility.Visible)
+                if(InstanceList?.UpdateAvailableVisible == Visibility.Visible)
                 {
                     Utilities.DefaultLogger.Warning("Instance manager is out-of-date, error report will not be submitted.");
                     IsReportable = false;
