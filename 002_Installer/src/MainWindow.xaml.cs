@@ -60,9 +60,7 @@ namespace Installer
             Utilities.SetDefaultLogger(Log);
             Detection = new MiniPlatformInfo();
 
-            InstanceListVM instance_list = new InstanceListVM(Log, Log, Detection);
-
-            this.DataContext = InstanceList = instance_list;
+            this.DataContext = InstanceList = new InstanceListVM(Log, Log, Detection);
 
         }
 
@@ -160,7 +158,7 @@ namespace Installer
             if (e.ExceptionObject is not Exception exception)
                 return;
 
-            if ((e.ExceptionObject is MissingMethodException) || (e.ExceptionObject as Exception)?.InnerException is MissingMethodException)
+            if (exception is MissingMethodException || exception.InnerException is MissingMethodException)
                 System.Windows.MessageBox.Show("AMP update failed. Please re-run the AMP installer in repair mode and reboot.", "Repair Required");
 
             bool IsReportable = true;
@@ -174,7 +172,7 @@ namespace Installer
                 Utilities.SetDefaultLogger(new StringWriterLogger(sw));
 
                 Utilities.DefaultLogger.Error("--- Begin Exception Data ---");
-                Utilities.DefaultLogger.Error($"OS: {"Windows"}");
+                Utilities.DefaultLogger.Error("OS: Windows");
 
                 Utilities.DefaultLogger.WriteException(exception);
                 Utilities.DefaultLogger.Error("--- End Exception Data ---");
@@ -182,12 +180,10 @@ namespace Installer
                 Console.ResetColor();
                 Console.Write(sw.ToString());
 
-                FileInfo lastErrorTime = new FileInfo("LastAMPGUIException.txt");
-                if (lastErrorTime.Exists)
+                FileInfo lastErrorFile = new FileInfo("LastAMPGUIException.txt");
+                if (lastErrorFile.Exists)
                 {
-                    var lastWriteDelay = DateTime.UtcNow.Subtract(lastErrorTime.LastWriteTimeUtc);
-                    double minutes = lastWriteDelay.TotalMinutes;
-                    if (minutes < 60)
+                    if (DateTime.UtcNow.Subtract(lastErrorFile.LastWriteTimeUtc).TotalMinutes < 60)
                     {
                         Utilities.DefaultLogger.Warning("Last error was raised less than 60 minutes ago, error report will not be submitted.");
                         IsReportable = false;
@@ -258,7 +254,7 @@ namespace Installer
                     { "Module", "GUI" },
                     { "Plugins", "InstanceManagerPlugin" },
                     { "AppName", "AMP Desktop" },
-                    { "AppVersion", ApplicationVersion.ToString() },
+                    { "AppVersion", ApplicationVersion },
                     { "InstanceID", instanceId },
 
                     { "LinuxUname", Detection.PlatformName },
