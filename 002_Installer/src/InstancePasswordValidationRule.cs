@@ -9,14 +9,13 @@ namespace Installer
     {
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            if (!(value is NewInstanceVM vars))
+            if (!(value is NewInstanceVM newInstance))
                 return new ValidationResult(false, "Invalid data type");
 
-            Regex regex = new Regex(".{7,}", RegexOptions.IgnoreCase);
-            if(!regex.Match(vars.AdminPassword).Success)
+            if(!Regex.IsMatch(newInstance.AdminPassword, ".{7,}", RegexOptions.IgnoreCase))
                 return new ValidationResult(false, "Password must be at least 7 characters.");
 
-            if (vars.AdminPassword != vars.ConfirmAdminPassword)
+            if (newInstance.AdminPassword != newInstance.ConfirmAdminPassword)
                 return new ValidationResult(false, "Confirmation password does not match.");
 
             return new ValidationResult(true, null);
